@@ -284,7 +284,8 @@ namespace WCS.Core
             if (Entity.PLCInfo.Type == PLCType.Siemens)
             {
                 var bytes = ReadBytes(ref bitStart, (ushort)strLen);
-                var s = Configs.StringEncoding.GetString(bytes);
+                // Skips the header that WriteString puts first: maximum length, then actual length.
+                var s = Configs.StringEncoding.GetString(bytes, 2, bytes[1]);
 
                 return s;
             }
