@@ -153,10 +153,15 @@ public class LoopA : ServiceSystem<int> { protected override void Do(int obj) { 
 [Order(OrderType.After, typeof(LoopA))]
 public class LoopB : ServiceSystem<int> { protected override void Do(int obj) { } }
 
-public static class App
+public static class Settings
 {
     public static readonly string Redis = Environment.GetEnvironmentVariable("WCS_REDIS") ?? "127.0.0.1:6379";
     public static readonly string Pg = Environment.GetEnvironmentVariable("WCS_PG") ?? "Host=127.0.0.1;Port=5432;Username=wcs;Password=wcs;Database=wcs";
+}
+
+public static class App
+{
+    static readonly string Redis = Settings.Redis;
 
     // The virtual PLC uses IP only to name its Redis keys.
     public static readonly PLCInfo Siemens = new() { IP = "test-s7", Type = PLCType.Siemens };
