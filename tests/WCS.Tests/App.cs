@@ -43,6 +43,10 @@ public interface IData
     float Weight { get; set; }
 }
 
+/// <summary>
+/// Given its connection string up front: the world creates each PLC on its own thread, which must
+/// not wait for App's static constructor, still running then.
+/// </summary>
 public class RedisPlcCreater(string redis) : IPLCAccessorCreater
 {
     public IPLCAccessor Create(PLCInfo data) => new VitrualRedisPLC(data, redis);
@@ -161,8 +165,6 @@ public static class Settings
 
 public static class App
 {
-    static readonly string Redis = Settings.Redis;
-
     // The virtual PLC uses IP only to name its Redis keys.
     public static readonly PLCInfo Siemens = new() { IP = "test-s7", Type = PLCType.Siemens };
     public static readonly PLCInfo Mitsubishi = new() { IP = "test-mc", Type = PLCType.Mitsubishi };
@@ -177,13 +179,13 @@ public static class App
 
     static App()
     {
-        using (var redis = new FreeRedis.RedisClient(Redis))
+        using (var redis = new FreeRedis.RedisClient(Settings.Redis))
             foreach (var key in redis.Keys("test-*"))
                 redis.Del(key);
 
         Configs.StringEncoding = Encoding.ASCII;
-        Configs.DebugRedisUrl = Redis;
-        Configs.PLCAccessorCreater = new RedisPlcCreater(Redis);
+        Configs.DebugRedisUrl = Settings.Redis;
+        Configs.PLCAccessorCreater = new RedisPlcCreater(Settings.Redis);
         Configs.ProtocolProxyBaseType = typeof(TestProxy);
 
         for (int i = 1; i <= 3; i++)
