@@ -79,7 +79,8 @@ foreach (var dev in Device.All.OrderBy(v => v.Code))
     Console.WriteLine($"{dev.Code}: {BitConverter.ToString(bytes)}");
 }
 World.StopAll();
-return 0;
+// The debug channel's Login subscription keeps a foreground thread, so the process is ended here.
+Environment.Exit(0);
 
 static WCS.Core.PLCType ToCore(WCS.Entity.PLCType type) => type switch
 {
