@@ -204,7 +204,7 @@ namespace WCS.Core
                 var genType = type.GetGenericArguments().First();
                 var array = Activator.CreateInstance(type) as IList;
 
-                while (bitStart < Length * 8)
+                while (bitStart < (Length - Start) * 8)
                 {
                     var after = Read(genType, ref bitStart, strLength, 0);
                     array.Add(after);
@@ -494,17 +494,17 @@ namespace WCS.Core
         private void WriteString(ref int bitStart, string value, int strLen)
         {
             var bytes = Configs.StringEncoding.GetBytes(value);
-            if (bytes.Length > strLen)
-                throw new Exception("字符串长度超出");
 
             // Siemens strings carry a two-byte header of maximum length then actual length, e.g.
-            // "AB" in a 10-byte slot writes 10, 2, 'A', 'B'.
+            // "AB" in a 10-byte slot writes 10, 2, 'A', 'B'; the header counts toward the slot.
             if (Entity.PLCInfo.Type == PLCType.Siemens)
             {
                 var head = new byte[] { (byte)strLen, (byte)bytes.Length };
                 bytes = head.Concat(bytes).ToArray();
 
             }
+            if (bytes.Length > strLen)
+                throw new Exception("字符串长度超出");
 
             WriteBytes(ref bitStart, bytes);
         }

@@ -15,6 +15,8 @@ namespace WCS.Tests;
 public interface IStation
 {
     short TaskNo { get; set; }
+    /// <summary>The task numbers of the stations after this one, to the end of the block.</summary>
+    List<short> Rest { get; }
 }
 
 public enum Mode : short { Auto = 1, Manual = 2 }

@@ -81,11 +81,21 @@ public class DataTests
         Assert.Equal("9连接失败", Assert.Throws<Exception>(() => App.DeadDb.Read<short>(0, 0, 0)).Message);
         var errors = App.Run(() => new[]
         {
-            Record.Exception(() => D1.Barcode = "ABCDEFG").Message,
+            // six characters fill the six-byte slot only without the Siemens header
+            Record.Exception(() => D1.Barcode = "ABCDEF").Message,
             Record.Exception(() => D1.Arr = new short[4]).Message,
             Record.Exception(() => D1.Weight = 1.5f).Message,
         });
         Assert.Equal(new[] { "字符串长度超出", "数组长度超出", "类型不支持" }, errors);
+    }
+
+    [Fact]
+    public void ListFieldReadsToTheEndOfABlockNotStartingAtZero()
+    {
+        var (t1, t2, t3) = (Station("T1"), Station("T2"), Station("T3"));
+        // The stations' block starts at byte 2; T1's list holds T2's and T3's task numbers.
+        Assert.Equal(new short[] { 5, 6 }, App.Run(() => { t2.TaskNo = 5; t3.TaskNo = 6; return t1.Rest; }));
+        static IStation Station(string code) => Device.Find(code).Protocol<IStation>(App.World);
     }
 
     [Fact]
