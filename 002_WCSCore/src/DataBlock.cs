@@ -505,6 +505,8 @@ namespace WCS.Core
             }
             if (bytes.Length > strLen)
                 throw new Exception("字符串长度超出");
+            // Fills the whole slot, so a shorter string leaves no characters of an older one.
+            Array.Resize(ref bytes, strLen);
 
             WriteBytes(ref bitStart, bytes);
         }

@@ -193,11 +193,11 @@ namespace WCS.Core
 
 
         /// <summary>
-        /// Replaces rather than adds, so the Globals key only ever holds the last flag set here.
+        /// Adds to the Globals key, which keeps every flag added here.
         /// </summary>
         public void AddFlag(string flag)
         {
-            SetFlag("Globals", flag);
+            AddFlag("Globals", flag);
         }
 
         public bool HasFlag(string flag)

@@ -26,14 +26,15 @@ namespace WCS.Core
             // Removes the ", Type)" tail that Expression.ToString adds to each Convert(x, Type),
             // leaving "x" so the text reads like source.
             var ss = str.Split("Convert(", StringSplitOptions.None);
-            ss = ss.Select(v =>
+            // The first piece comes before any Convert and is kept whole.
+            ss = ss.Select((v, i) =>
             {
-                if (v.Contains(','))
+                if (i > 0 && v.Contains(','))
                 {
                     int index = v.IndexOf(',');
-                    // Assumes a ')' follows the first comma; if none does, IndexOf returns -1 and
-                    // Substring throws.
+                    // A piece whose comma has no ')' after it is kept whole.
                     var index2 = v.IndexOf(')', index);
+                    if (index2 < 0) return v;
                     var removeStr = v.Substring(index, index2 - index + 1);
                     var res3 = v.Replace(removeStr, "");
                     return res3;
@@ -57,8 +58,8 @@ namespace WCS.Core
             {
                 string paramName = param.Name;
                 string paramType = param.Type.Name;
-                // Rewrites "x =>" as "(TypeName v) =>" so the log shows the parameter type.
-                result = result.Replace($"{paramName} =>", $"({paramType} v) =>");
+                // Rewrites "x =>" as "(TypeName x) =>" so the log shows the parameter type.
+                result = result.Replace($"{paramName} =>", $"({paramType} {paramName}) =>");
             }
 
             // 替换常量表达式

@@ -90,11 +90,13 @@ public static class Extentions
 
 
     /// <summary>
-    /// Falls back to the enum name when the field has no DescriptionAttribute.
+    /// Falls back to the enum name when the field has no DescriptionAttribute, and to the value
+    /// text when the value has no field of its own, such as a combination of flags.
     /// </summary>
     public static string Description<T>(this T source) where T : struct, Enum
     {
         var name = Enum.GetName<T>(source);
+        if (name == null) return source.ToString();
         var field = source.GetType().GetField(name);
         var attr = field.GetCustomAttribute<DescriptionAttribute>();
 

@@ -28,9 +28,8 @@ namespace WCS.Core
             Start = start;
             ArrayLength = arrLen;
             StringLength = strLength;
-            // DataSize is whole bytes rounded up from the bit length, cast to byte, so anything
-            // over 255 bytes wraps.
-            DataSize = (byte)GetTypeLen(DataType);
+            // DataSize is whole bytes rounded up from the bit length.
+            DataSize = GetTypeLen(DataType);
             // Must run after ArrayLength and StringLength are set, since the bit length of arrays
             // and strings depends on them.
             DataSizeOfBits = _getBitLen(DataType);
@@ -86,7 +85,7 @@ namespace WCS.Core
         /// <summary>
         /// 数据占用字节数
         /// </summary>
-        public byte DataSize { get; private set; }
+        public int DataSize { get; private set; }
 
         /// <summary>
         /// 数据需要的位数

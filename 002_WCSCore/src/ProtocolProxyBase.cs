@@ -116,10 +116,10 @@ namespace WCS.Core
                 // Regist is generic, so it is built by reflection for the property type.
                 PlcItem item = registFn.Invoke(Db, new object[] { this, Id, type.Name, offset, arrLen, strLen }) as PlcItem;
                 Items.Add(type.Name, item);
-                // The next field starts right after this one in bits; BytesCount sums rounded
-                // bytes, so packed bools can count more bytes than they occupy.
+                // The next field starts right after this one in bits; BytesCount runs from the
+                // proxy's position to the end of this field, alignment padding included.
                 offset += item.DataSizeOfBits;
-                BytesCount += item.DataSize;
+                BytesCount = (ushort)((offset + 7) / 8 - info.Position);
 
             }
 

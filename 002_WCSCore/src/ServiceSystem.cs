@@ -24,6 +24,7 @@ namespace WCS.Core
         public TR Invoke(T obj)
         {
             TR r = default(TR);
+            Exception error = null;
             bool fin = false;
             // The caller blocks until the next Update runs this action; if Update never runs,
             // Invoke never returns.
@@ -35,17 +36,24 @@ namespace WCS.Core
                 {
                     r = InvokeDo(obj);
                 }
+                catch (Exception ex)
+                {
+                    error = ex;
+                    throw;
+                }
                 finally
                 {
                     sw.Stop();
                     list.AddSafe(new WorkTimes() { Key = obj?.ToString() ?? "", Total = sw.ElapsedMilliseconds });
                     // Set in finally so the waiter is released even when Do throws; the exception
-                    // stays on the update thread and r stays default.
+                    // is then thrown to the caller as well.
                     fin = true;
                 }
             });
             // Busy-waits, so calling Invoke from inside Update would deadlock.
             SpinWait.SpinUntil(() => fin);
+            if (error != null)
+                System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(error).Throw();
             return r;
         }
 

@@ -29,7 +29,7 @@ namespace WCS.Core
             string key = $"{plcInfo.IP}-{db}";
             if (!redis.Exists(key))
             {
-                redis.SetRange(key, 0, new byte[dbLen]);
+                redis.SetNx(key, new byte[dbLen]);
             }
             // GETRANGE end is inclusive, so the end index is address + length − 1; address 10,
             // length 4 gives bytes 10 to 13.
@@ -42,7 +42,7 @@ namespace WCS.Core
             string key = $"{plcInfo.IP}-{db}";
             if (!redis.Exists(key))
             {
-                redis.SetRange(key, 0, new byte[dbLen]); //Db块长度
+                redis.SetNx(key, new byte[dbLen]); //Db块长度
             }
             // SETRANGE writes in place and lengthens the value if data goes past its end.
             redis.SetRange(key, address, data);

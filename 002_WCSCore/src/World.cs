@@ -353,12 +353,13 @@ public abstract class World : DescriptionClass
                 }
                 sw.Stop();
                 wt.Total = sw.ElapsedMilliseconds;
-                list.AddSafe(wt);
+                wl.Items.AddSafe(wt);
 
             });
 
             sw.Stop();
             wl.Total = sw.ElapsedMilliseconds;
+            list.AddSafe(wl);
         }
 
     }

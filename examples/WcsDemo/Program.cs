@@ -69,7 +69,10 @@ foreach (var info in Device.All.Select(v => v.Protocols.Values.First()))
 var task = args.Length > 0 ? short.Parse(args[0]) : (short)1;
 var station = args.Length > 1 ? args[1] : first.Code;
 World.StartAll();
-var put = World.GetSystemInstance<PutTaskSystem>().Invoke((task, station));
+bool put;
+// An unknown station fails the call; the world has already printed its error.
+try { put = World.GetSystemInstance<PutTaskSystem>().Invoke((task, station)); }
+catch (Exception) { put = false; }
 Console.WriteLine(put ? $"任务{task}已下发到{station}" : $"任务{task}未下发到{station}");
 Thread.Sleep(2000);
 foreach (var dev in Device.All.OrderBy(v => v.Code))

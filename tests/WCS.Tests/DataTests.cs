@@ -3,6 +3,12 @@ using Xunit;
 
 namespace WCS.Tests;
 
+public interface IPadded
+{
+    byte Small { get; set; }
+    short Number { get; set; }
+}
+
 public class DataTests
 {
     static readonly IData D1 = Device.Find("D1").Protocol<IData>(App.World);
@@ -38,6 +44,8 @@ public class DataTests
         // big-endian but a [Flags] enum keeps its byte order.
         Assert.Equal(new byte[] { 0b10, 5, 1, 2, 0, 2, 1, 0, 1, 2, 3, 4, 0, 1, 0, 2, 0, 3 }, App.Plc(App.Siemens).ReadBytes(1, 0, 18));
         Assert.Equal(new byte[] { 2, 1 }, App.Plc(App.Mitsubishi).ReadBytes(1, 2, 2));
+        // a shorter string leaves none of the longer one behind
+        Assert.Equal("AB", App.Run(() => { D2.Barcode = "ABCD"; D2.Barcode = "AB"; return D2.Barcode; }).TrimEnd('\0'));
     }
 
     [Fact]
@@ -50,6 +58,16 @@ public class DataTests
         App.Plc(App.Siemens).WriteBytes(1, 42, new byte[] { number[0], (byte)(number[1] + 1) });
         App.NextFrame();
         Assert.Equal((d1, d3 + 1), (Changes("D1"), Changes("D3")));
+
+        // the short after the byte starts at byte 2, so the proxy's bytes end at byte 4
+        var dev = new Device("DV6");
+        dev.AddProtocol<IPadded>(new ProtocolInfo { DBInfo = new DBInfo { PLCInfo = App.Siemens, No = 5 } });
+        dev.Protocol<IPadded>(App.World);
+        App.NextFrame();
+        var dv6 = Changes("DV6");
+        App.Plc(App.Siemens).WriteBytes(5, 3, new byte[] { 1 });
+        App.NextFrame();
+        Assert.Equal(dv6 + 1, Changes("DV6"));
     }
 
     [Fact]

@@ -28,11 +28,9 @@ public class DeviceTests
         Assert.Equal("出库", a.GetFlag("类型"));
         Assert.False(a.HasFlag("类型", "入库"));
         Assert.Empty(a.GetFlags("无"));
-        // the global flag keeps only the last one set
         a.AddFlag("A");
         a.AddFlag("B");
-        Assert.False(a.HasFlag("A"));
-        Assert.True(a.HasFlag("B"));
+        Assert.True(a.HasFlag("A") && a.HasFlag("B"));
         a.AddFlag(DeviceFlags.扫码);
         a.AddFlag(DeviceFlags.称重);
         Assert.True(a.HasFlag(DeviceFlags.扫码 | DeviceFlags.称重));

@@ -34,6 +34,9 @@ public class HelperTests
         short length = 3;
         Expression<Func<Device, bool>> exp = v => v.Code.Length == length || v.HasFlag(DeviceFlags.扫码);
         Assert.Equal("(Device v) => ((v.Code.Length == 3) OrElse v.HasFlag(扫码))", exp.ExpToString());
+        // the Convert is the last argument of a call with two
+        exp = v => Math.Max(v.Code.Length, length) > 0;
+        Assert.Equal("(Device v) => (Max(v.Code.Length, 3) > 0)", exp.ExpToString());
     }
 
     [Fact]
@@ -41,6 +44,7 @@ public class HelperTests
     {
         Assert.Equal("西门子", PLCType.Siemens.Description());
         Assert.Equal("扫码", DeviceFlags.扫码.Description());
+        Assert.Equal("扫码, 称重", (DeviceFlags.扫码 | DeviceFlags.称重).Description());
         Assert.Equal("队列系统", App.System<QueueSystem>().Description);
         Assert.Equal("RunSystem", App.System<RunSystem>().Description);
 

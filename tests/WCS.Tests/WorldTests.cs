@@ -78,8 +78,7 @@ public class WorldTests
     {
         var me = Environment.CurrentManagedThreadId;
         Assert.NotEqual(me, App.Run(() => Environment.CurrentManagedThreadId));
-        // A Do that throws leaves the caller with the default result.
-        Assert.Null(App.System<RunSystem>().Invoke(() => throw new Exception("失败")));
+        Assert.Equal("失败", Assert.Throws<Exception>(() => App.System<RunSystem>().Invoke(() => throw new Exception("失败"))).Message);
 
         var queue = App.System<QueueSystem>();
         queue.Invoke("q1");
