@@ -177,7 +177,9 @@ namespace DBHelper
                 }
                 catch (Exception e)
                 {
-                    trans.Rollback();
+                    // Disposing rolls back a transaction that is still open and leaves one that
+                    // has completed alone, so the real failure is the one thrown.
+                    trans.Dispose();
                     // Rethrows the innermost exception. This lets the outer handler catch an
                     // EntityValidationException even when it was wrapped.
                     throw e.GetBaseException();//返回真正的异常信息
@@ -232,8 +234,9 @@ namespace DBHelper
                 }
                 catch (Exception e)
                 {
-                    // Rolls back in the same order the transactions were opened.
-                    trans.Rollback(); trans2.Rollback();
+                    // Rolls back, in the order they were opened, the transactions not yet
+                    // committed; one that already committed stays committed.
+                    trans.Dispose(); trans2.Dispose();
                     throw e.GetBaseException();//返回真正的异常信息
                 }
             }
@@ -284,7 +287,7 @@ namespace DBHelper
                 }
                 catch (Exception e)
                 {
-                    trans.Rollback(); trans2.Rollback(); trans3.Rollback();
+                    trans.Dispose(); trans2.Dispose(); trans3.Dispose();
                     throw e.GetBaseException();//返回真正的异常信息
                 }
             }
