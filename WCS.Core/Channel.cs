@@ -6,7 +6,7 @@ namespace WCS.Core
     /// <summary>
     /// Records which channel each thread is processing.
     /// </summary>
-    internal static class Ltc
+    internal static class ThreadChannels
     {
         /// <summary>
         /// Entries are keyed by Thread and never removed.

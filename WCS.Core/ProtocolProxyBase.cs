@@ -176,7 +176,7 @@ namespace WCS.Core
             var pif = Items[propertyName] as PlcItem<T>;
             var data = pif.Value;
 
-            var channel = Ltc.GetChannel();
+            var channel = ThreadChannels.GetChannel();
 
             return data;
         }
@@ -192,7 +192,7 @@ namespace WCS.Core
             var pif = Items[propertyName] as PlcItem<T>;
             pif.Value = value;
 
-            var channel = Ltc.GetChannel();
+            var channel = ThreadChannels.GetChannel();
         }
 
     }

@@ -84,7 +84,7 @@ namespace WCS.Core
             };
             try
             {
-                Ltc.SetChannel(channel);
+                ThreadChannels.SetChannel(channel);
                 World.OnInternalLog(channel, "开始");
                 return Do(obj);
             }
@@ -150,7 +150,7 @@ namespace WCS.Core
             };
             try
             {
-                Ltc.SetChannel(channel);
+                ThreadChannels.SetChannel(channel);
                 World.OnInternalLog(channel, "开始");
                 Do(obj);
             }

@@ -81,7 +81,7 @@ namespace WCS.Core
             };
             try
             {
-                Ltc.SetChannel(channel);
+                ThreadChannels.SetChannel(channel);
                 World.OnInternalLog(channel, "开始");
                 Do(obj);
             }

@@ -152,7 +152,7 @@ public abstract class World : DescriptionClass
                 var attr = item.GetCustomAttribute<DescriptionAttribute>();
                 // Records the current system in the log channel, so an exception thrown from Set
                 // shows which type was being ordered.
-                Ltc.SetChannel(new Channel { World = Description, Stage = "Init", System = attr?.Description ?? item.Name, Item = "排序" });
+                ThreadChannels.SetChannel(new Channel { World = Description, Stage = "Init", System = attr?.Description ?? item.Name, Item = "排序" });
                 // Set fills TypeOrder recursively, so a type reached through another type's
                 // OrderAttribute gets its level before its own turn in this loop.
                 Set(item, 0);
@@ -171,7 +171,7 @@ public abstract class World : DescriptionClass
                 var systems = gtp.Select(v =>
                 {
                     var attr = v.Key.GetCustomAttribute<DescriptionAttribute>();
-                    Ltc.SetChannel(new Channel { World = Description, Stage = "Init", System = attr?.Description ?? v.Key.Name, Item = "构造" });
+                    ThreadChannels.SetChannel(new Channel { World = Description, Stage = "Init", System = attr?.Description ?? v.Key.Name, Item = "构造" });
                     return Activator.CreateInstance(v.Key);
                 }
                 ).OfType<SystemBase>().ToArray();
@@ -299,7 +299,7 @@ public abstract class World : DescriptionClass
         Parallel.ForEach(this.GetDataBlocks(),
             (db) =>
             {
-                var ltc = new Channel { World = GetType().Name, Stage = nameof(LoadPlcData), System = "", Item = $"{db.Entity.PLCInfo.IP}_{db.Entity.No}" };
+                var channel = new Channel { World = GetType().Name, Stage = nameof(LoadPlcData), System = "", Item = $"{db.Entity.PLCInfo.IP}_{db.Entity.No}" };
                 Stopwatch stopwatch = new Stopwatch();
                 stopwatch.Start();
                 try
@@ -310,7 +310,7 @@ public abstract class World : DescriptionClass
                 }
                 catch (Exception ex)
                 {
-                    this.Ex().Publish(ltc, ex.GetBaseException().Message);
+                    this.Ex().Publish(channel, ex.GetBaseException().Message);
                 }
                 stopwatch.Stop();
 
@@ -396,7 +396,7 @@ public abstract class World : DescriptionClass
     /// <param name="log"></param>
     public void Log<T>(T log) where T : ILog
     {
-        var channel = Ltc.GetChannel();
+        var channel = ThreadChannels.GetChannel();
         OnLog(channel, log);
     }
     /// <summary>
@@ -404,7 +404,7 @@ public abstract class World : DescriptionClass
     /// </summary>
     internal void Publish()
     {
-        var channel = Ltc.GetChannel();
+        var channel = ThreadChannels.GetChannel();
         var msgList = GetChannelMsg(channel);
         var msg = string.Join("\n", msgList);
         this.Ex().Publish(channel, msg);
