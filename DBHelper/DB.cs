@@ -103,15 +103,15 @@ namespace DBHelper
         {
             // Matches on the exact runtime type, so at most one context per type exists in one DB.
             // A subclass counts as a different type.
-            var hasContext = Contexts.Where(v => v.GetType() == type).FirstOrDefault();
-            if (hasContext == null)
+            var context = Contexts.Where(v => v.GetType() == type).FirstOrDefault();
+            if (context == null)
             {
                 // Requires a public parameterless constructor. A type that is not a DbContext
                 // yields null, and that null is stored.
-                hasContext = Activator.CreateInstance(type) as DbContext;
-                Contexts.Add(hasContext);
+                context = Activator.CreateInstance(type) as DbContext;
+                Contexts.Add(context);
             }
-            return hasContext;
+            return context;
         }
         /// <summary>
         /// 获取数据库上下文

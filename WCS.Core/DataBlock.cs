@@ -193,8 +193,8 @@ namespace WCS.Core
 
                 for (int i = 0; i < array.Length; i++)
                 {
-                    var after = Read(elementType, ref bitStart, strLength, 0);
-                    array.SetValue(after, i);
+                    var element = Read(elementType, ref bitStart, strLength, 0);
+                    array.SetValue(element, i);
                 }
 
                 return array;
@@ -206,8 +206,8 @@ namespace WCS.Core
 
                 while (bitStart < (Length - Start) * 8)
                 {
-                    var after = Read(genType, ref bitStart, strLength, 0);
-                    array.Add(after);
+                    var element = Read(genType, ref bitStart, strLength, 0);
+                    array.Add(element);
                 }
 
                 return array;

@@ -47,7 +47,7 @@ namespace WCS.Core
             // Code would make ToDictionary throw.
             var all = Device.All.ToDictionary(v => v.Code, v => v.Targets.Select(d => d.Code).ToList());
             var pathlist = new List<List<string>>();
-            recursion(from, to, all, pathlist, new List<string>());
+            FindPaths(from, to, all, pathlist, new List<string>());
 
             // Drops the start station from every found route, so a route A→B→C keeps only B and C.
             pathlist.ForEach(path => path.Remove(from));
@@ -74,7 +74,7 @@ namespace WCS.Core
         /// <param name="all"></param>
         /// <param name="pathList"></param>
         /// <param name="points"></param>
-        static void recursion(string from, string to, Dictionary<string, List<string>> all, List<List<string>> pathList, List<string> points)
+        static void FindPaths(string from, string to, Dictionary<string, List<string>> all, List<List<string>> pathList, List<string> points)
         {
             // Caps the walk depth so a very large graph cannot recurse without bound; longer
             // routes are never found.
@@ -97,7 +97,7 @@ namespace WCS.Core
                         continue;
                     // Each branch gets its own copy so sibling branches do not share one growing
                     // list.
-                    recursion(nextPoint, to, all, pathList, new List<string>(points));
+                    FindPaths(nextPoint, to, all, pathList, new List<string>(points));
                 }
             }
         }

@@ -48,8 +48,8 @@ namespace WCS.Core
         // 辅助方法：将Lambda表达式结果转换为字符串形式
         public static string LambdaToString(LambdaExpression expression)
         {
-            var enumReplacements = new Dictionary<string, string>();
-            WalkExpression(enumReplacements, expression);
+            var replacements = new Dictionary<string, string>();
+            WalkExpression(replacements, expression);
 
             string result = expression.ToString();
 
@@ -63,7 +63,7 @@ namespace WCS.Core
             }
 
             // 替换常量表达式
-            foreach (var entry in enumReplacements)
+            foreach (var entry in replacements)
             {
                 // Substitutes each captured closure member with its current value, so the log
                 // shows the number compared against rather than the field path.
@@ -149,21 +149,21 @@ namespace WCS.Core
         /// </summary>
         private static bool When<T>(this T source, Expression<Func<T, bool>> exp) where T : class
         {
-            var res2 = exp.ExpToString();
+            var text = exp.ExpToString();
             try
             {
-                var res = exp.Compile().Invoke(source);
-                res2 += res ? " 成立" : " 不成立";
-                return res;
+                var result = exp.Compile().Invoke(source);
+                text += result ? " 成立" : " 不成立";
+                return result;
             }
             catch (Exception ex)
             {
-                res2 += ex.GetBaseException().Message;
+                text += ex.GetBaseException().Message;
                 throw;
             }
             finally
             {
-                Console.WriteLine(res2);
+                Console.WriteLine(text);
                 Console.WriteLine("------------------------------------");
             }
         }

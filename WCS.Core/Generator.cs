@@ -139,9 +139,9 @@ namespace WCS.Core
             foreach (var evt in evts)
             {
                 EventBuilder evtb = tb.DefineEvent(evt.Name, evt.Attributes, evt.EventHandlerType);
-                MethodBuilder add = GenerateEventEnabled(evt, evt.GetAddMethod());
+                MethodBuilder add = GenerateEventAccessor(evt, evt.GetAddMethod());
                 evtb.SetAddOnMethod(add);
-                MethodBuilder remove = GenerateEventEnabled(evt, evt.GetRemoveMethod());
+                MethodBuilder remove = GenerateEventAccessor(evt, evt.GetRemoveMethod());
                 evtb.SetRemoveOnMethod(remove);
             }
         }
@@ -287,7 +287,7 @@ namespace WCS.Core
         /// <summary>
         /// Forwards add and remove to AddEvent or RemoveEvent with the event name and the handler.
         /// </summary>
-        static MethodBuilder GenerateEventEnabled(EventInfo evt, MethodInfo m)
+        static MethodBuilder GenerateEventAccessor(EventInfo evt, MethodInfo m)
         {
             var isAdd = m.Name.StartsWith("add_");
             var targetTypeName = m.DeclaringType.Name;

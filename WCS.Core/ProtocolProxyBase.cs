@@ -59,40 +59,40 @@ namespace WCS.Core
             //读取所有协议接口
             int offset = info.Position * 8;
             var types = GetType().GetInterfaces().ToList();
-            var pros = types.SelectMany(v => v.GetProperties()).ToArray();
-            foreach (var type in pros)
+            var properties = types.SelectMany(v => v.GetProperties()).ToArray();
+            foreach (var property in properties)
             {
                 // Indexers cannot map onto a single address and are skipped.
-                if (type.GetIndexParameters().Length > 0)
+                if (property.GetIndexParameters().Length > 0)
                     continue;
                 // Interface members that the base class itself implements are not PLC fields.
-                if (typeof(ProtocolProxyBase).GetProperty(type.Name, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public) != null)
+                if (typeof(ProtocolProxyBase).GetProperty(property.Name, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public) != null)
                     continue;
 
                 //地址偏移量,数值不可以跨过16的边界,更换块大小
-                int cut16b = 0;
-                Type pt = type.PropertyType;
+                int alignment = 0;
+                Type pt = property.PropertyType;
                 // Enums are aligned and sized by their underlying type.
                 if (pt.IsEnum) pt = pt.GetEnumUnderlyingType();
                 if (pt == typeof(bool))
                 {
-                    cut16b = 1;
+                    alignment = 1;
                 }
                 else if (pt.IsPrimitive && System.Runtime.InteropServices.Marshal.SizeOf(pt) == 1)
                 {
                     //Byte/SByte类型切割为8位,会导致一个Byte只能读一个数
-                    cut16b = 8;
+                    alignment = 8;
                 }
                 else
                 {
-                    cut16b = 16;
+                    alignment = 16;
                 }
                 // Rounds the offset up to the alignment: offset 9 with 16-bit alignment becomes
                 // 16, while bools stay bit-packed.
-                int mod = offset % cut16b;
+                int mod = offset % alignment;
                 if (mod > 0)
                 {
-                    offset += cut16b - mod;
+                    offset += alignment - mod;
                 }
 
 
@@ -102,20 +102,20 @@ namespace WCS.Core
                 if (pt.IsArray)
                 {
                     // Without MaxLength an array keeps length 0 and so takes no space.
-                    if (type.GetCustomAttributes(typeof(MaxLengthAttribute), true).FirstOrDefault() is MaxLengthAttribute ml)
+                    if (property.GetCustomAttributes(typeof(MaxLengthAttribute), true).FirstOrDefault() is MaxLengthAttribute ml)
                         arrLen = (byte)ml.Length;
                 }
-                else if (type.PropertyType == typeof(string))
+                else if (property.PropertyType == typeof(string))
                 {
-                    var v = type.GetCustomAttributes(typeof(StringLengthAttribute), true).FirstOrDefault() as StringLengthAttribute;
+                    var v = property.GetCustomAttributes(typeof(StringLengthAttribute), true).FirstOrDefault() as StringLengthAttribute;
                     // String fields must carry StringLength; without it this throws.
                     strLen = (byte)v!.MaximumLength;
                 }
                 var registFn = typeof(DataBlock).GetMethod(nameof(DataBlock.Regist));
-                registFn = registFn.MakeGenericMethod(type.PropertyType);
+                registFn = registFn.MakeGenericMethod(property.PropertyType);
                 // Regist is generic, so it is built by reflection for the property type.
-                PlcItem item = registFn.Invoke(Db, new object[] { this, Id, type.Name, offset, arrLen, strLen }) as PlcItem;
-                Items.Add(type.Name, item);
+                PlcItem item = registFn.Invoke(Db, new object[] { this, Id, property.Name, offset, arrLen, strLen }) as PlcItem;
+                Items.Add(property.Name, item);
                 // The next field starts right after this one in bits; BytesCount runs from the
                 // proxy's position to the end of this field, alignment padding included.
                 offset += item.DataSizeOfBits;

@@ -150,12 +150,12 @@ public abstract class World : DescriptionClass
             foreach (var item in SystemTypes)
             {
                 var attr = item.GetCustomAttribute<DescriptionAttribute>();
-                // Records the current system in the log channel, so an exception thrown from Set
-                // shows which type was being ordered.
+                // Records the current system in the log channel, so an exception thrown from
+                // SetOrder shows which type was being ordered.
                 ThreadChannels.SetChannel(new Channel { World = Description, Stage = "Init", System = attr?.Description ?? item.Name, Item = "排序" });
-                // Set fills TypeOrder recursively, so a type reached through another type's
-                // OrderAttribute gets its level before its own turn in this loop.
-                Set(item, 0);
+                // SetOrder fills TypeOrder recursively, so a type reached through another
+                // type's OrderAttribute gets its level before its own turn in this loop.
+                SetOrder(item, 0);
             }
             //按Order排序
             var types = TypeOrder.OrderBy(v => v.Value).Select(v => v.Key).ToArray();
@@ -197,7 +197,7 @@ public abstract class World : DescriptionClass
     /// A type's order is its referenced type's order plus -1 or +1. For example, A has no attribute
     /// and gets 0; B is After A and gets 1; C is Before B and gets 0, so it shares a group with A.
     /// </summary>
-    private int Set(Type type, int level)
+    private int SetOrder(Type type, int level)
     {
 
         if (!SystemTypes.Contains(type))
@@ -208,12 +208,12 @@ public abstract class World : DescriptionClass
         {
             throw new Exception($"OrderAttribute设置错误,导致死循环。类型：{type}。");
         }
-        var num = type.GetCustomAttribute<OrderAttribute>();
-        if (num != null)
+        var order = type.GetCustomAttribute<OrderAttribute>();
+        if (order != null)
         {
             level++;
-            int abc = Set(num.SystemType, level);
-            TypeOrder[type] = abc + (int)num.Order;
+            int targetOrder = SetOrder(order.SystemType, level);
+            TypeOrder[type] = targetOrder + (int)order.Order;
         }
         else
         {
