@@ -149,8 +149,7 @@ namespace DBHelper
             get
             {
                 var dSet = typeof(TContext).GetProperties().Where(v => v.PropertyType.Name == "DbSet`1").ToArray();
-                var types = dSet.Select(v => v.PropertyType.GenericTypeArguments[0]).ToArray();
-                return types;
+                return dSet.Select(v => v.PropertyType.GenericTypeArguments[0]).ToArray();
             }
         }
         /// <summary>

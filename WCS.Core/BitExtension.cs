@@ -17,7 +17,7 @@ namespace WCS.Core
         {
             if (length <= 0 || position >= 16)
             {
-                return (ushort)value;
+                return value;
             }
 
             // mask = 2^length - 1, for example length 3 gives (2 << 2) - 1 = 7; bits outside the
@@ -154,7 +154,7 @@ namespace WCS.Core
         {
             if (length <= 0 || position >= 64)
             {
-                return 0; ;
+                return 0;
             }
 
             var mask = (2ul << length - 1) - 1;

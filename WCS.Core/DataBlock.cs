@@ -137,10 +137,7 @@ namespace WCS.Core
             if (!ProxyList.Contains(proxy))
                 ProxyList.Add(proxy);
 
-            var type = typeof(T);
-
-            var item = new PlcItem<T>(objid, name, this, start, arrLen, strLen);
-            return item;
+            return new PlcItem<T>(objid, name, this, start, arrLen, strLen);
         }
 
 
@@ -160,15 +157,8 @@ namespace WCS.Core
         /// </summary>
         public T Read<T>(int bitStart, int strLength, int arrLength)
         {
-            try
-            {
-                bitStart -= Start * 8;
-                return (T)Read(typeof(T), ref bitStart, strLength, arrLength);
-            }
-            catch (Exception ex)
-            {
-                throw;
-            }
+            bitStart -= Start * 8;
+            return (T)Read(typeof(T), ref bitStart, strLength, arrLength);
         }
 
         /// <summary>
@@ -285,15 +275,12 @@ namespace WCS.Core
             {
                 var bytes = ReadBytes(ref bitStart, (ushort)strLen);
                 // Skips the header that WriteString puts first: maximum length, then actual length.
-                var s = Configs.StringEncoding.GetString(bytes, 2, bytes[1]);
-
-                return s;
+                return Configs.StringEncoding.GetString(bytes, 2, bytes[1]);
             }
             else
             {
                 var bytes = ReadBytes(ref bitStart, (ushort)strLen);
-                var s = Configs.StringEncoding.GetString(bytes);
-                return s;
+                return Configs.StringEncoding.GetString(bytes);
             }
         }
 
@@ -313,9 +300,7 @@ namespace WCS.Core
 
             var obj = ReadPrimitive(type, ref bitStart, reverse);
 
-            var result = Enum.Parse(enumType, obj.ToString());
-
-            return result;
+            return Enum.Parse(enumType, obj.ToString());
         }
 
 
@@ -326,7 +311,7 @@ namespace WCS.Core
             ushort length = (ushort)Marshal.SizeOf(type);
 
             if (type == typeof(bool))
-                length = (ushort)1;
+                length = 1;
 
             var bytes = ReadBytes(ref bitStart, length);
             if (reverse)

@@ -30,8 +30,7 @@ namespace WCS.Core
             {
                 // Resolves codes to devices on every read, so each access to Points builds a new
                 // list.
-                var list = points.Select(v => Device.Find(v)).ToList();
-                return list;
+                return points.Select(v => Device.Find(v)).ToList();
             }
         }
 
@@ -51,9 +50,7 @@ namespace WCS.Core
 
             // Drops the start station from every found route, so a route A→B→C keeps only B and C.
             pathlist.ForEach(path => path.Remove(from));
-            var paths = pathlist.Select(v => new DevicePath() { From = from, To = to, points = v }).ToArray();
-
-            return paths;
+            return pathlist.Select(v => new DevicePath() { From = from, To = to, points = v }).ToArray();
         }
         /// <summary>
         /// 返回两点之间的最佳路径

@@ -38,13 +38,12 @@ namespace WCS.Core
 
             // Devices need every protocol argument and must pass Select; each entity is built from
             // its device and the world.
-            var list = Device.All
+            return Device.All
                 .Where(v => types.All(d => v.HasProtocol(d)))
                 .Where(v=>Select(v))
                  .Select(v => Activator.CreateInstance(typeof(T), new object[] { v,this.World }))
                   .OfType<T>()
                  .ToList();
-            return list;
         }
 
         protected DeviceSystem()

@@ -36,14 +36,11 @@ namespace WCS.Core
                     var index2 = v.IndexOf(')', index);
                     if (index2 < 0) return v;
                     var removeStr = v.Substring(index, index2 - index + 1);
-                    var res3 = v.Replace(removeStr, "");
-                    return res3;
+                    return v.Replace(removeStr, "");
                 }
                 return v;
             }).ToArray();
-            var ls = string.Join("", ss);
-
-            return ls;
+            return string.Join("", ss);
         }
         // 辅助方法：将Lambda表达式结果转换为字符串形式
         public static string LambdaToString(LambdaExpression expression)
@@ -89,7 +86,7 @@ namespace WCS.Core
                         var str2 = Expression.Lambda(expression).Compile().DynamicInvoke().ToString();
                         if (!replacements.ContainsKey(expStr))
                         {
-                            replacements.Add(expStr, str2.ToString());
+                            replacements.Add(expStr, str2);
                         }
                     }
                     break;

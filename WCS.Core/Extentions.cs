@@ -63,8 +63,7 @@ public static class Extentions
     {
         ExObjsOfWorld.TryGetValue(source, out var ret);
         if (ret == null) return Array.Empty<DataBlock>();
-        var m =ret.Values.OfType<DataBlock>().ToArray();
-        return m;
+        return ret.Values.OfType<DataBlock>().ToArray();
     }
     public static WorldEx Ex(this World source) => GetEx<WorldEx>(source);
 

@@ -83,9 +83,8 @@ namespace WCS.Core
         static void InitProperties()
         {
 
-            var properties = GetInterfaces().SelectMany(v => v.GetProperties());
             // Members are taken from T and all its base interfaces with duplicates removed.
-            properties = GetMembers().OfType<PropertyInfo>();
+            var properties = GetMembers().OfType<PropertyInfo>();
             foreach (var pro in properties)
             {
                 // Properties TBase already declares are skipped so the base implementation is
@@ -290,7 +289,6 @@ namespace WCS.Core
         static MethodBuilder GenerateEventAccessor(EventInfo evt, MethodInfo m)
         {
             var isAdd = m.Name.StartsWith("add_");
-            var targetTypeName = m.DeclaringType.Name;
 
             Type[] mTypes = m.GetParameters().Select(v => v.ParameterType).ToArray();
 
@@ -317,8 +315,7 @@ namespace WCS.Core
         }
         static MemberInfo[] GetMembers()
         {
-            var membs = GetInterfaces().SelectMany(v => v.GetMembers()).Distinct().ToArray();
-            return membs;
+            return GetInterfaces().SelectMany(v => v.GetMembers()).Distinct().ToArray();
         }
         public static Type GetGenerateType()
         {

@@ -1,5 +1,4 @@
 using System;
-using WCS.Core;
 
 namespace WCS.Core
 {

@@ -1,7 +1,6 @@
 using System.ComponentModel.DataAnnotations;
 using System.Linq.Expressions;
 using System.Reflection;
-using WCS.Core;
 
 namespace WCS.Core
 {
@@ -53,7 +52,7 @@ namespace WCS.Core
             Info = info;
             // The proxy is notified of block changes and keeps only its own slice.
             Db = info.DBInfo.Ex(world);
-            Db.DbChanged += Db_DbChanged; ;
+            Db.DbChanged += Db_DbChanged;
             ProtocolType = protocolType;
 
             //读取所有协议接口

@@ -88,10 +88,6 @@ namespace WCS.Core
                 World.OnInternalLog(channel, "开始");
                 return Do(obj);
             }
-            catch (Exception)
-            {
-                throw;
-            }
             finally
             {
                 World.OnInternalLog(channel, "结束");
@@ -153,10 +149,6 @@ namespace WCS.Core
                 ThreadChannels.SetChannel(channel);
                 World.OnInternalLog(channel, "开始");
                 Do(obj);
-            }
-            catch (Exception)
-            {
-                throw;
             }
             finally
             {

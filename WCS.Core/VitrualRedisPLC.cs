@@ -14,7 +14,7 @@ namespace WCS.Core
         /// </summary>
         public VitrualRedisPLC(PLCInfo plcInfo,string redisConnStr)
         {
-            redis = new global::FreeRedis.RedisClient(redisConnStr);
+            redis = new RedisClient(redisConnStr);
             this.plcInfo = plcInfo;
         }
         RedisClient redis;
@@ -33,8 +33,7 @@ namespace WCS.Core
             }
             // GETRANGE end is inclusive, so the end index is address + length − 1; address 10,
             // length 4 gives bytes 10 to 13.
-            var bs = redis.GetRange<byte[]>(key, address, address + length - 1);
-            return bs;
+            return redis.GetRange<byte[]>(key, address, address + length - 1);
         }
 
         public void WriteBytes(ushort db, ushort address, byte[] data)

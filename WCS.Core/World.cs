@@ -49,9 +49,7 @@ public abstract class World : DescriptionClass
         T sys;
         try
         {
-            var s = Worlds.SelectMany(v => v.Systems).Where(v => v.GetType() == typeof(T)).First();
-
-            sys = s as T;
+            sys = Worlds.SelectMany(v => v.Systems).Where(v => v.GetType() == typeof(T)).First() as T;
         }
         catch (Exception)
         {
@@ -85,15 +83,13 @@ public abstract class World : DescriptionClass
     /// </summary>
     protected virtual Type[] GetSystemTypes()
     {
-        var types = AppDomain.CurrentDomain.GetAssemblies()
+        return AppDomain.CurrentDomain.GetAssemblies()
                     .Select(v => v.GetTypes())
                     .SelectMany(v => v)
                     .Where(v => !v.IsAbstract)
                     .Where(v => typeof(SystemBase).IsAssignableFrom(v))
                     .Where(v => v.GetCustomAttribute<BelongToAttribute>() is BelongToAttribute b ? b.WorldType == GetType() : GetType() == typeof(World))
                     .ToArray();
-
-        return types;
     }
 
     public static void StartAll()
@@ -144,54 +140,39 @@ public abstract class World : DescriptionClass
 
     public virtual void Init()
     {
-        try
+        //排定Systems的WorkOrder
+        foreach (var item in SystemTypes)
         {
-            //排定Systems的WorkOrder
-            foreach (var item in SystemTypes)
+            var attr = item.GetCustomAttribute<DescriptionAttribute>();
+            // Records the current system in the log channel, so an exception thrown from
+            // SetOrder shows which type was being ordered.
+            ThreadChannels.SetChannel(new Channel { World = Description, Stage = "Init", System = attr?.Description ?? item.Name, Item = "排序" });
+            // SetOrder fills TypeOrder recursively, so a type reached through another
+            // type's OrderAttribute gets its level before its own turn in this loop.
+            SetOrder(item, 0);
+        }
+        //按Order分组排序
+        var gtps = TypeOrder.GroupBy(v => v.Value).OrderBy(v => v.Key).ToArray();
+
+        //遍历分组,实例化Sys并填入SystemGroups中
+        for (int i = 0; i < gtps.Length; i++)
+        {
+            var gtp = gtps[i];
+            List<SystemBase> l = new List<SystemBase>();
+            //get the same order's sys
+            var systems = gtp.Select(v =>
             {
-                var attr = item.GetCustomAttribute<DescriptionAttribute>();
-                // Records the current system in the log channel, so an exception thrown from
-                // SetOrder shows which type was being ordered.
-                ThreadChannels.SetChannel(new Channel { World = Description, Stage = "Init", System = attr?.Description ?? item.Name, Item = "排序" });
-                // SetOrder fills TypeOrder recursively, so a type reached through another
-                // type's OrderAttribute gets its level before its own turn in this loop.
-                SetOrder(item, 0);
+                var attr = v.Key.GetCustomAttribute<DescriptionAttribute>();
+                ThreadChannels.SetChannel(new Channel { World = Description, Stage = "Init", System = attr?.Description ?? v.Key.Name, Item = "构造" });
+                return Activator.CreateInstance(v.Key);
             }
-            //按Order排序
-            var types = TypeOrder.OrderBy(v => v.Value).Select(v => v.Key).ToArray();
-            //按Order分组排序
-            var gtps = TypeOrder.GroupBy(v => v.Value).OrderBy(v => v.Key).ToArray();
+            ).OfType<SystemBase>().ToArray();
+            l.AddRange(systems);
 
-            //遍历分组,实例化Sys并填入SystemGroups中
-            for (int i = 0; i < gtps.Length; i++)
-            {
-                var gtp = gtps[i];
-                List<SystemBase> l = new List<SystemBase>();
-                //get the same order's sys
-                var systems = gtp.Select(v =>
-                {
-                    var attr = v.Key.GetCustomAttribute<DescriptionAttribute>();
-                    ThreadChannels.SetChannel(new Channel { World = Description, Stage = "Init", System = attr?.Description ?? v.Key.Name, Item = "构造" });
-                    return Activator.CreateInstance(v.Key);
-                }
-                ).OfType<SystemBase>().ToArray();
-                l.AddRange(systems);
-
-                // The key is the group's position. DoLogics relies on the dictionary keeping
-                // insertion order to run groups in this sequence.
-                SystemGroups.Add(i, l);
-            }
-
+            // The key is the group's position. DoLogics relies on the dictionary keeping
+            // insertion order to run groups in this sequence.
+            SystemGroups.Add(i, l);
         }
-        catch (Exception)
-        {
-            throw;
-        }
-        finally
-        {
-
-        }
-
     }
     /// <summary>
     /// A type's order is its referenced type's order plus -1 or +1. For example, A has no attribute
