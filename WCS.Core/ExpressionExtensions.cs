@@ -25,9 +25,9 @@ namespace WCS.Core
             }
             // Removes the ", Type)" tail that Expression.ToString adds to each Convert(x, Type),
             // leaving "x" so the text reads like source.
-            var ss = str.Split("Convert(", StringSplitOptions.None);
+            var pieces = str.Split("Convert(", StringSplitOptions.None);
             // The first piece comes before any Convert and is kept whole.
-            ss = ss.Select((v, i) =>
+            pieces = pieces.Select((v, i) =>
             {
                 if (i > 0 && v.Contains(','))
                 {
@@ -40,7 +40,7 @@ namespace WCS.Core
                 }
                 return v;
             }).ToArray();
-            return string.Join("", ss);
+            return string.Join("", pieces);
         }
         // 辅助方法：将Lambda表达式结果转换为字符串形式
         public static string LambdaToString(LambdaExpression expression)
@@ -83,10 +83,10 @@ namespace WCS.Core
                     // it captures its value at log time.
                     if (expStr.Contains("value("))
                     {
-                        var str2 = Expression.Lambda(expression).Compile().DynamicInvoke().ToString();
+                        var value = Expression.Lambda(expression).Compile().DynamicInvoke().ToString();
                         if (!replacements.ContainsKey(expStr))
                         {
-                            replacements.Add(expStr, str2);
+                            replacements.Add(expStr, value);
                         }
                     }
                     break;

@@ -152,15 +152,15 @@ public abstract class World : DescriptionClass
             SetOrder(item, 0);
         }
         //按Order分组排序
-        var gtps = TypeOrder.GroupBy(v => v.Value).OrderBy(v => v.Key).ToArray();
+        var groups = TypeOrder.GroupBy(v => v.Value).OrderBy(v => v.Key).ToArray();
 
         //遍历分组,实例化Sys并填入SystemGroups中
-        for (int i = 0; i < gtps.Length; i++)
+        for (int i = 0; i < groups.Length; i++)
         {
-            var gtp = gtps[i];
+            var group = groups[i];
             List<SystemBase> l = new List<SystemBase>();
             //get the same order's sys
-            var systems = gtp.Select(v =>
+            var systems = group.Select(v =>
             {
                 var attr = v.Key.GetCustomAttribute<DescriptionAttribute>();
                 ThreadChannels.SetChannel(new Channel { World = Description, Stage = "Init", System = attr?.Description ?? v.Key.Name, Item = "构造" });
